@@ -1,0 +1,12 @@
+namespace BelleNex
+{
+    /// <summary>
+    /// Selects whether folders or files are chosen.
+    /// </summary>
+    public enum FileSelectionMode
+    {
+        Folders,
+        Files
+    }
+
+}

@@ -1,0 +1,11 @@
+namespace BelleNex
+{
+    /// <summary>
+    /// FolderSettings maps Deep and Flat to ScanDeep true and false.
+    /// </summary>
+    public enum FolderProcessingMode
+    {
+        Flat,
+        Deep
+    }
+}

@@ -1,0 +1,10 @@
+namespace @internal.@private
+{
+    /// <summary>
+    /// Internal, so markAsDeleted stays outside the public surface.
+    /// </summary>
+    internal interface IFSEntryHelper
+    {
+        void markAsDeleted();
+    }
+}
