@@ -527,6 +527,8 @@ namespace BelleNex
                         {
                             CurrentFileName = file.FullName;
                             FileInfo fileInfo = new FileInfo(file.FullName);
+                            // Read now, so ProcessFile sees a change made during the wait.
+                            fileInfo.Refresh();
                             // Waiting on the stop event gives a pause before each file that a stop
                             // can cut short.
                             if (_stopEvent.WaitOne(this.FileProcessingTimeout))

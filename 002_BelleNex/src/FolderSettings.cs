@@ -28,6 +28,15 @@ namespace BelleNex
         private string _soundLevelError;
         private double _soundLevel;
 
+        private double _soundLevelBS1770 = DefaultSoundLevelBS1770;
+
+        private uint _priority;
+
+        /// <summary>
+        /// Loudness target of the BS.1770-3 mode in LUFS.
+        /// </summary>
+        public const double DefaultSoundLevelBS1770 = -23;
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         private void OnPropertyChanged(PropertyChangedEventArgs args)
@@ -42,7 +51,8 @@ namespace BelleNex
         #region Constructors
 
         /// <summary>
-        /// _soundNormalizationMode is not set here, so it keeps the enum's default value.
+        /// _soundNormalizationMode is not set here, so it keeps the enum's default value unless the
+        /// copy constructor copies it.
         /// </summary>
         private FolderSettings(ProcessingFolder owner, string folderPath, bool scanDeep, 
                         bool limitDataRate, uint? dateRateLimit, double soundLevel)
@@ -65,6 +75,9 @@ namespace BelleNex
             : this(source._owner, source._folderPath, source._scanDeep, 
             source._limitDataRate, source._dateRateLimit, source._soundLevel)
         {
+            _soundNormalizationMode = source._soundNormalizationMode;
+            _soundLevelBS1770 = source._soundLevelBS1770;
+            _priority = source._priority;
         }
 
         /// <summary>
@@ -93,6 +106,8 @@ namespace BelleNex
         private static readonly PropertyChangedEventArgs _pcea_SoundNormalizationMode = new PropertyChangedEventArgs("SoundNormalizationMode");
         private static readonly PropertyChangedEventArgs _pcea_SoundLevel = new PropertyChangedEventArgs("SoundLevel");
         private static readonly PropertyChangedEventArgs _pcea_SoundLevelString = new PropertyChangedEventArgs("SoundLevelString");
+        private static readonly PropertyChangedEventArgs _pcea_SoundLevelBS1770 = new PropertyChangedEventArgs("SoundLevelBS1770");
+        private static readonly PropertyChangedEventArgs _pcea_Priority = new PropertyChangedEventArgs("Priority");
         private static readonly PropertyChangedEventArgs _pcea_IsValid = new PropertyChangedEventArgs("IsValid");
 
         public ProcessingFolder Owner
@@ -289,6 +304,33 @@ namespace BelleNex
                 OnPropertyChanged(_pcea_SoundLevel);
                 if (stringChanged != _soundLevelString) OnPropertyChanged(_pcea_SoundLevelString);
                 checkValidChanged();
+            }
+        }
+
+        public double SoundLevelBS1770
+        {
+            get { return _soundLevelBS1770; }
+            set
+            {
+                if (SoundLevelNormalizer.dBSoundLevelMin > value || value > SoundLevelNormalizer.dBSoundLevelMax)
+                {
+                    throw new ArgumentOutOfRangeException();
+                }
+
+                if (_soundLevelBS1770 == value) return;
+                _soundLevelBS1770 = value;
+                OnPropertyChanged(_pcea_SoundLevelBS1770);
+            }
+        }
+
+        public uint Priority
+        {
+            get { return _priority; }
+            set
+            {
+                if (_priority == value) return;
+                _priority = value;
+                OnPropertyChanged(_pcea_Priority);
             }
         }
 

@@ -111,12 +111,15 @@ namespace BelleNex {
 		}
 
 		/// <summary>
-		/// Copies four values into the owned settings object instead of replacing it, so its Owner
-		/// link and FolderPath stay as they are.
+		/// Copies the edited values into the owned settings object instead of replacing it, so its
+		/// Owner link and FolderPath stay as they are.
 		/// </summary>
 		public void ApplySettings(FolderSettings settings) {
 			_settings.ProcessingMode  = settings.ProcessingMode;
+			_settings.LimitDataRate   = settings.LimitDataRate;
 			_settings.DataRateLimit   = settings.DataRateLimit;
+			_settings.Priority        = settings.Priority;
+			_settings.SoundLevelBS1770 = settings.SoundLevelBS1770;
 			_settings.SoundNormalizationMode = settings.SoundNormalizationMode;
 			_settings.SoundLevel = settings.SoundLevel;
 		}
@@ -226,7 +229,8 @@ namespace BelleNex {
 			lock(synchronizationLock) {
 				saveFileCount = _entries.FileCount;
 				FSFile file = (FSFile)_entries.Find(fileInfo.FullName);
-				if(file == null) {
+				Boolean newEntry = file == null;
+				if(newEntry) {
 					file = new FSFile(this, fileInfo);
 					_entries.Append(file);
 				}
@@ -235,8 +239,8 @@ namespace BelleNex {
 					if(!_fileQueue.Contains(file)) {
 						_fileQueue.Enqueue(file);
 					}
-				} else {
-					// A file that needs no processing is counted as already processed.
+				} else if(newEntry) {
+					// A file that needs no processing is counted as already processed, once.
 					++ProcessedFileCount;
 				}
 				fileCount = _entries.FileCount;
@@ -316,7 +320,7 @@ namespace BelleNex {
 		}
 
 		/// <summary>
-		/// Subfolders become new scan tasks with the same mode only when the Recursive flag is set.
+		/// Subfolders become new scan tasks with the same mode only when the Deep flag is set.
 		/// Any exception ends the scan of this folder and is logged as Information.
 		/// </summary>
 		internal void ExecuteScanTask(FSTask task, EventWaitHandle stopEvent, Int32 milisecondsTimeout) {
@@ -329,7 +333,7 @@ namespace BelleNex {
 				
 				foreach(FileSystemInfo fsInfo in task.folder.GetFileSystemInfos()) {
 					if(fsInfo is DirectoryInfo) {
-						if(0 != (task.mode & FSTaskMode.Recursive)) {
+						if(0 != (task.mode & FSTaskMode.Deep)) {
 							Boolean newEntry;
 							FSFolder subfolder = appendSubfolder(fsInfo.FullName, true, out newEntry);
 							_scanQueue.Enqueue(new FSTask(subfolder, task.mode));
@@ -439,6 +443,12 @@ namespace BelleNex {
 				}
 				FileProcessingProgress = 0;
 				ProcessingFileName = file.RelativePath;
+				// The normalizer takes the mode, level and data-rate limit of this folder.
+				SoundNormalizationMode mode = _settings.SoundNormalizationMode;
+				SoundLevelNormalizer.Mode = mode == SoundNormalizationMode.PeakMode ? NormalizationMode.MAX :
+					mode == SoundNormalizationMode.RmsMode ? NormalizationMode.RMS : NormalizationMode.BS1770_3;
+				SoundLevelNormalizer.CurrentLevel = mode == SoundNormalizationMode.BS1770_3 ? _settings.SoundLevelBS1770 : _settings.SoundLevel;
+				SoundLevelNormalizer.DataRateLimit = _settings.LimitDataRate ? _settings.DataRateLimit : null;
 				contentProcessorContext = _fileContentProcessor.Start(logWriter, file.FullName);
 				Byte p;
 				String msg;

@@ -1,4 +1,4 @@
-namespace @internal.@private
+namespace BelleNex.@internal.@private
 {
     /// <summary>
     /// Internal, so markAsDeleted stays outside the public surface.
