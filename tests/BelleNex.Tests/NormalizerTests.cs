@@ -38,5 +38,70 @@ namespace BelleNex.Tests
             Assert.InRange(Level(mode, ReadSamples(wav)), level - 0.1, level + 0.1);
             Assert.Contains("Target=" + level.ToString("0.00"), File.ReadAllText(Path.ChangeExtension(wav, ".SLIni")));
         }
+    
+        [Fact]
+        public void SLIniKeepsASecondPassOffUntilTheFileChanges()
+        {
+            string wav = WriteWav(Path.Combine(Dir("in"), "a.wav"));
+            ProcessingFolder folder = Add(Path.GetDirectoryName(wav));
+            Scaner.StartProcessing();
+            WaitFor(() => folder.ProcessedFileCount == 1);
+            byte[] done = File.ReadAllBytes(wav);
+            System.Threading.Thread.Sleep(500);
+            Assert.Single(Log.FileEntries(wav));
+            Assert.Equal(done, File.ReadAllBytes(wav));
+
+            WriteWav(wav, 0.25);
+            WaitFor(() => Log.FileEntries(wav).Count == 2);
+            Assert.Equal(2, folder.ProcessedFileCount);
+        }
+
+        [Fact]
+        public void FilesThatCantBeNormalizedAreLoggedByKeyAndNotCounted()
+        {
+            string dir = Dir("in");
+            var expected = new[]
+            {
+                Tuple.Create(WriteWav(Path.Combine(dir, "float.wav"), formatTag: 3), "COMPRESSED"),
+                Tuple.Create(WriteWav(Path.Combine(dir, "eight.wav"), bits: 8), "NOTSUPPORTED"),
+                Tuple.Create(WriteWav(Path.Combine(dir, "silent.wav"), 0), "NOSOUND"),
+                Tuple.Create(Path.Combine(dir, "text.wav"), "INVALID"),
+                Tuple.Create(WriteWav(Path.Combine(Dir("limited"), "loud.wav")), "NOSOUND"),
+            };
+            File.WriteAllText(expected[3].Item1, "not a wave file");
+            ProcessingFolder folder = Add(dir);
+            ProcessingFolder limited = Scaner.AddNewFolder(new FolderSettings
+            {
+                FolderPath = Path.Combine(Root, "limited"),
+                LimitDataRate = true,
+                DataRateLimit = 100
+            });
+            Scaner.StartProcessing();
+            WaitFor(() => expected.All(e => Log.FileEntries(e.Item1).Count > 0));
+
+            foreach (var e in expected)
+            {
+                var entry = Log.FileEntries(e.Item1).Single();
+                Assert.Equal(LogEventType.Information, entry.Item1);
+                Assert.Contains(Environment.NewLine + e.Item2 + Environment.NewLine, entry.Item2);
+                Assert.False(File.Exists(Path.ChangeExtension(e.Item1, ".SLIni")));
+            }
+            Assert.Equal(0, folder.ProcessedFileCount + limited.ProcessedFileCount);
+        }
+
+        [Fact]
+        public void StopInTheMiddleOfAFileLeavesItAsItWas()
+        {
+            string wav = WriteWav(Path.Combine(Dir("in"), "long.wav"), 0.5, 120);
+            byte[] before = File.ReadAllBytes(wav);
+            ProcessingFolder folder = Add(Path.GetDirectoryName(wav));
+            Scaner.StartProcessing();
+            WaitFor(() => folder.FileProcessingProgress > 0);
+            Scaner.StopProcessing();
+
+            Assert.Equal(0, folder.ProcessedFileCount);
+            Assert.Equal(before, File.ReadAllBytes(wav));
+            Assert.Equal(new[] { wav }, Directory.GetFiles(Path.GetDirectoryName(wav)));
+        }
     }
 }
