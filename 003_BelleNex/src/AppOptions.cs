@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using BelleNex.Processing;
 using System.Windows;
 using BelleNex.Audio;
 using System.Windows.Data;
@@ -11,6 +10,121 @@ using BelleNex;
 
 namespace BelleNex
 {
+    #region AppOptions
+
+    /// <summary>
+    /// The program's options, kept in the AppSettings and LogSettings sections of its
+    /// configuration file (created with their defaults where absent); the folder list is kept in
+    /// the file's appSettings. The file selection mode and the processing timeout reach
+    /// FolderScaner at start and whenever they are set.
+    /// </summary>
+    public sealed class AppOptions
+    {
+        private static readonly AppOptions _instance = new AppOptions();
+
+        private readonly Configuration _configuration;
+        private readonly AppSettings _appSettings;
+        private readonly LogSettings _logSettings;
+
+        private AppOptions()
+        {
+            _configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            _appSettings = section<AppSettings>("appOptions");
+            _logSettings = section<LogSettings>("logSettings");
+            FolderScaner.Instance.FileSelectionMode = _appSettings.FileSelectionMode;
+            FolderScaner.Instance.FileProcessingTimeout = _appSettings.ProcessingTimeout;
+        }
+
+        private T section<T>(string name) where T : ConfigurationSection, new()
+        {
+            T section = _configuration.GetSection(name) as T;
+            if (section == null)
+            {
+                section = new T();
+                _configuration.Sections.Add(name, section);
+            }
+            return section;
+        }
+
+        public static AppOptions Instance
+        {
+            get { return _instance; }
+        }
+
+        public static void Save()
+        {
+            _instance._configuration.Save(ConfigurationSaveMode.Modified);
+        }
+
+        public KeyValueConfigurationCollection AppSettings
+        {
+            get { return _configuration.AppSettings.Settings; }
+        }
+
+        public LogSettings LogSettings
+        {
+            get { return _logSettings; }
+        }
+
+        public int LCID
+        {
+            get { return _appSettings.GuiLanguage; }
+            set { _appSettings.GuiLanguage = value; }
+        }
+
+        public System.Globalization.CultureInfo Culture
+        {
+            get { return new System.Globalization.CultureInfo(LCID); }
+        }
+
+        public bool RunImmediately
+        {
+            get { return _appSettings.RunImmediately; }
+        }
+
+        public bool RunInSystemTray
+        {
+            get { return _appSettings.RunInSystemTray; }
+        }
+
+        public FileSelectionMode FileSelectionMode
+        {
+            get { return _appSettings.FileSelectionMode; }
+            set
+            {
+                _appSettings.FileSelectionMode = value;
+                FolderScaner.Instance.FileSelectionMode = value;
+            }
+        }
+
+        /// <summary>
+        /// The wait before each file, in whole seconds.
+        /// </summary>
+        public int ProcessingTimeout
+        {
+            get { return (int)_appSettings.ProcessingTimeout.TotalSeconds; }
+            set
+            {
+                _appSettings.ProcessingTimeout = TimeSpan.FromSeconds(value);
+                FolderScaner.Instance.FileProcessingTimeout = _appSettings.ProcessingTimeout;
+            }
+        }
+
+        public WindowState WindowState
+        {
+            get { return _appSettings.WindowState; }
+            set { _appSettings.WindowState = value; }
+        }
+
+        public Rect WindowPosition
+        {
+            get { return _appSettings.WindowPosition; }
+            set { _appSettings.WindowPosition = value; }
+        }
+    }
+
+    #endregion
+
     #region AppSettings
 
     /// <summary>
@@ -79,7 +193,7 @@ namespace BelleNex
             set { this[processingTimeout] = value; }
         }
 
-        [ConfigurationProperty(fileSelectionMode, DefaultValue = FileSelectionMode.All)]
+        [ConfigurationProperty(fileSelectionMode, DefaultValue = FileSelectionMode.Folders)]
         public FileSelectionMode FileSelectionMode
         {
             get { return (FileSelectionMode)this[fileSelectionMode]; }
@@ -128,7 +242,7 @@ namespace BelleNex
 	/// Section for the log: its file, its record limit and whether full exception details are
 	/// written.
 	/// </summary>
-	public class LogSettings : ConfigurationSection
+	public class LogSettings : ConfigurationSection, IEventLogSettings
 	{
 		#region Fields
 
@@ -177,7 +291,7 @@ namespace BelleNex
 
 	/// <summary>
 	/// Use one instance per choice. Value is the mode that choice stands for, and Convert reports
-	/// whether the bound mode matches it. For example, Value OnlyNew with a bound OnlyNew gives
+	/// whether the bound mode matches it. For example, Value Files with a bound Files gives
 	/// true.
 	/// </summary>
 	[ValueConversion(typeof(Nullable<bool>), typeof(FileSelectionModeConverter))]
@@ -194,20 +308,20 @@ namespace BelleNex
 
         public FileSelectionModeConverter()
         {
-            this.Value = FileSelectionMode.All;
+            this.Value = FileSelectionMode.Folders;
         }
 
         public FileSelectionMode Value
         {
             get { return _value; }
-            // Only OnlyNew and All are accepted. Any other value throws, including one set from
+            // Only Files and Folders are accepted. Any other value throws, including one set from
             // XAML.
             set
             {
                 switch (value)
                 {
-                    case FileSelectionMode.OnlyNew   : _value = FileSelectionMode.OnlyNew   ; break;
-                    case FileSelectionMode.All       : _value = FileSelectionMode.All       ; break;
+                    case FileSelectionMode.Files     : _value = FileSelectionMode.Files     ; break;
+                    case FileSelectionMode.Folders   : _value = FileSelectionMode.Folders   ; break;
                     default                          : throw new ArgumentOutOfRangeException();
                 }
             }

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using BelleNex;
 using BelleNex.Audio;
-using BelleNex.Processing;
 
 #endregion
 
@@ -42,7 +41,7 @@ namespace BelleNex
 
             _folderBrowserDialog = new FolderBrowserDialog();
             _folderBrowserDialog.RootFolder = System.Environment.SpecialFolder.MyComputer;
-            _folderBrowserDialog.Description = (string)Resources["FolderBrowserDialog_Description"];
+            _folderBrowserDialog.Description = (string)TryFindResource("FolderBrowserDialog_Description");
             if (lastSelectedFolder != null)
             {
                 _folderBrowserDialog.SelectedPath = lastSelectedFolder;
@@ -80,7 +79,7 @@ namespace BelleNex
 
         private void ShowMessageBox(string messageFormatKey, FSPath folderPath, FSPath conflictPath)
         {
-            string msgFormat  = (string)Resources[messageFormatKey];
+            string msgFormat  = (string)TryFindResource(messageFormatKey);
             string messageText = string.Format(msgFormat, folderPath.Value, conflictPath.Value);
             App.ShowMessageBox(this, messageText, MessageBoxImage.Warning);
         }
@@ -102,19 +101,19 @@ namespace BelleNex
             AddFolderResult result = FolderScaner.Instance.CheckAdd(path, mode, out conflictFolder);
             switch (result)
             {
-                case AddFolderResult.ConflictChild:
+                case AddFolderResult.ChildExist:
                 {
                     ShowMessageBox("MessageFormat_ChildFolderExist", path, conflictFolder.Path);
                     break;
                 }
 
-                case AddFolderResult.ConflictParent:
+                case AddFolderResult.ParentExist:
                 {
                     ShowMessageBox("MessageFormat_ParentFolderExist", path, conflictFolder.Path);
                     break;
                 }
 
-                case AddFolderResult.ConflictSame:
+                case AddFolderResult.AlreadyExist:
                 {
                     if (_folderSettings.Owner == null)
                     {

@@ -13,7 +13,7 @@ namespace BelleNex
     {
         #region Fields
 
-        public readonly uint Index;
+        public uint Index { get; }
         private readonly LogEventType _eventType;
         private readonly DateTime _created;
         private readonly string _message;

@@ -211,9 +211,9 @@ namespace BelleNex
         {
             try
             {
-                // Any state other than Inactive, including Activating and Deactivating, counts as
+                // Any state other than Stoped, including Starting and Stopping, counts as
                 // running and needs confirmation.
-                if (FolderScaner.Instance.ScanProcessState != ProcessingState.Inactive)
+                if (FolderScaner.Instance.ScanProcessState != ProcessingState.Stoped)
                 {
                     string question_ExitAppButMonitorIsRunning = (string)Application.Current.Resources["question_ExitAppButMonitorIsRunning"];
                     MessageBoxResult res = App.ShowMessageBox(question_ExitAppButMonitorIsRunning, MessageBoxButton.YesNo, MessageBoxImage.Question);
@@ -277,7 +277,7 @@ namespace BelleNex
         /// </summary>
         private void CommandBinding_CanExecute_StartProcessing(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = (FolderScaner.Instance.ScanProcessState == ProcessingState.Inactive);
+            e.CanExecute = (FolderScaner.Instance.ScanProcessState == ProcessingState.Stoped);
         }
 
         /// <summary>
@@ -301,7 +301,7 @@ namespace BelleNex
         /// </summary>
         private void CommandBinding_CanExecute_StopProcessing(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = (FolderScaner.Instance.ScanProcessState == ProcessingState.Active);
+            e.CanExecute = (FolderScaner.Instance.ScanProcessState == ProcessingState.Working);
         }
 
         /// <summary>
@@ -660,26 +660,26 @@ namespace BelleNex
             if (value is ProcessingState)
             switch ((ProcessingState)value)
             {
-                case ProcessingState.Activating:
+                case ProcessingState.Starting:
                     name = (string)Application.Current.Resources["displayName_ProcessingState_Activating"];
                     break;
-                case ProcessingState.Inactive:
+                case ProcessingState.Stoped:
                     name = (string)Application.Current.Resources["displayName_ProcessingState_Inactive"];
                     break;
-                case ProcessingState.Deactivating:
+                case ProcessingState.Stopping:
                     name = (string)Application.Current.Resources["displayName_ProcessingState_Deactivating"];
                     break;
-                case ProcessingState.Active:
+                case ProcessingState.Working:
                     name = (string)Application.Current.Resources["displayName_ProcessingState_Active"];
                     break;
             }
             else if (value is FolderProcessingMode)
             switch ((FolderProcessingMode)value)
             {
-                case FolderProcessingMode.FolderAndSubfolders:
+                case FolderProcessingMode.Deep:
                     name = (string)Application.Current.Resources["displayName_FolderProcessingMode_Deep"];
                     break;
-                case FolderProcessingMode.FolderOnly:
+                case FolderProcessingMode.Flat:
                     name = (string)Application.Current.Resources["displayName_FolderProcessingMode_Flat"];
                     break;
             }
@@ -708,7 +708,7 @@ namespace BelleNex
                 case FolderProcessingStatus.Scanning:
                     name = (string)Application.Current.Resources["displayName_FolderProcessingStatus_Scanning"];
                     break;
-                case FolderProcessingStatus.WaitingAndDelay:
+                case FolderProcessingStatus.Waiting:
                     name = (string)Application.Current.Resources["displayName_FolderProcessingStatus_Waiting"];
                     break;
             }

@@ -7,7 +7,7 @@ namespace BelleNex
 {
     /// <summary>
     /// Use one instance per option; Convert is true when the bound mode equals Value. Only
-    /// Undefined, V2 and V3 can be set, and the default is Undefined.
+    /// PeakMode, RmsMode and BS1770_3 can be set, and the default is PeakMode.
     /// </summary>
     [ValueConversion(typeof(Nullable<bool>), typeof(SoundNormalizationMode))]
     public sealed class SoundNormalizationModeConverter : System.Windows.Data.IValueConverter
@@ -23,7 +23,7 @@ namespace BelleNex
 
         public SoundNormalizationModeConverter()
         {
-            this.Value = SoundNormalizationMode.Undefined;
+            this.Value = SoundNormalizationMode.PeakMode;
         }
 
         public SoundNormalizationMode Value
@@ -33,9 +33,9 @@ namespace BelleNex
             {
                 switch (value)
                 {
-                    case SoundNormalizationMode.Undefined: _value = SoundNormalizationMode.Undefined; break;
-                    case SoundNormalizationMode.V2       : _value = SoundNormalizationMode.V2       ; break;
-                    case SoundNormalizationMode.V3       : _value = SoundNormalizationMode.V3       ; break;
+                    case SoundNormalizationMode.PeakMode : _value = SoundNormalizationMode.PeakMode ; break;
+                    case SoundNormalizationMode.RmsMode  : _value = SoundNormalizationMode.RmsMode  ; break;
+                    case SoundNormalizationMode.BS1770_3 : _value = SoundNormalizationMode.BS1770_3 ; break;
                     default                              : throw new ArgumentOutOfRangeException();
                 }
             }
