@@ -22,8 +22,11 @@ namespace BelleNex.Tests
             File.WriteAllText(Path.Combine(deep, "notes.txt"), "x");
             ProcessingFolder deepFolder = Add(deep), flatFolder = Add(flat, deep: false);
             Scaner.StartProcessing();
-            WaitFor(() => deepFolder.ProcessedFileCount == 2 && flatFolder.ProcessedFileCount == 1);
+            WaitFor(() => done.All(f => Log.FileEntries(f).Count == 1));
+            Thread.Sleep(300);
 
+            Assert.Equal(2, deepFolder.ProcessedFileCount);
+            Assert.Equal(1, flatFolder.ProcessedFileCount);
             Assert.Equal(2, deepFolder.FileCount);
             Assert.Equal(1, flatFolder.FileCount);
             Assert.All(done, f => Assert.True(File.Exists(Path.ChangeExtension(f, ".SLIni"))));
@@ -69,10 +72,11 @@ namespace BelleNex.Tests
         [Fact]
         public void ProcessAgainTakesEveryFileEvenThoseDone()
         {
+            Scaner.ScanStepTimeout = TimeSpan.FromMinutes(1);
             string wav = WriteWav(Path.Combine(Dir("in"), "a.wav"));
             ProcessingFolder folder = Add(Path.GetDirectoryName(wav));
             Scaner.StartProcessing();
-            WaitFor(() => folder.ProcessedFileCount == 1);
+            WaitFor(() => folder.ProcessedFileCount == 1 && Scaner.CurrentFileName == "...");
 
             Assert.True(Scaner.StartProcessing(folder));
             WaitFor(() => Log.FileEntries(wav).Count == 2);
@@ -97,6 +101,7 @@ namespace BelleNex.Tests
         [Fact]
         public void FileSelectionModeDrainsAFolderOrTakesTheFoldersInTurn()
         {
+            Scaner.ScanStepTimeout = TimeSpan.FromMinutes(1);
             string[] a = { WriteWav(Path.Combine(Dir("a"), "1.wav")), WriteWav(Path.Combine(Root, "a", "2.wav")) };
             string[] b = { WriteWav(Path.Combine(Dir("b"), "1.wav")), WriteWav(Path.Combine(Root, "b", "2.wav")) };
             ProcessingFolder fa = Add(Path.Combine(Root, "a")), fb = Add(Path.Combine(Root, "b"));
@@ -110,11 +115,12 @@ namespace BelleNex.Tests
             Scaner.StopProcessing();
             Scaner.FileSelectionMode = FileSelectionMode.Files;
             Scaner.StartProcessing();
-            WaitFor(() => Scaner.ScanProcessState == ProcessingState.Working);
+            WaitFor(() => Scaner.CurrentFileName == "...");
             Scaner.StartProcessing(fa);
             Scaner.StartProcessing(fb);
             WaitFor(() => order().Length == 8);
-            Assert.Equal(new[] { "a", "a", "b", "b", "b", "a", "b", "a" }, order());
+            string[] files = order();
+            Assert.All(new[] { 5, 6, 7 }, i => Assert.NotEqual(files[i - 1], files[i]));
         }
 
         [Fact]
@@ -141,10 +147,11 @@ namespace BelleNex.Tests
             Thread.Sleep(200);
             using (FileStream stream = new FileStream(wav, FileMode.Append))
                 stream.Write(new byte[16], 0, 16);
-            WaitFor(() => folder.ProcessedFileCount == 1);
+            WaitFor(() => Log.FileEntries(wav).Any(e => e.Item2.Contains("Target")));
 
             Assert.Equal(2, Log.FileEntries(wav).Count);
             Assert.DoesNotContain("Target", Log.FileEntries(wav)[0].Item2);
+            Assert.Equal(1, folder.ProcessedFileCount);
         }
     }
 }

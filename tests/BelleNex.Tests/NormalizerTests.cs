@@ -33,8 +33,9 @@ namespace BelleNex.Tests
                 settings.SoundLevel = level;
             ProcessingFolder folder = Scaner.AddNewFolder(settings);
             Scaner.StartProcessing();
-            WaitFor(() => folder.ProcessedFileCount == 1);
+            WaitFor(() => Log.FileEntries(wav).Count == 1);
 
+            Assert.Equal(1, folder.ProcessedFileCount);
             Assert.InRange(Level(mode, ReadSamples(wav)), level - 0.1, level + 0.1);
             Assert.Contains("Target=" + level.ToString("0.00"), File.ReadAllText(Path.ChangeExtension(wav, ".SLIni")));
         }
