@@ -531,12 +531,13 @@ namespace BelleNex
 						FolderSettings ps = new FolderSettings();
 						ps.FolderPath = appSetting.Value;
 						// The -scan, -limit, -datarate, -sound-mode and -sound-level keys must
-						// exist and parse, or startup throws. A missing key makes the indexer
-						// return null.
+						// exist and parse, or startup throws; an empty -datarate is no limit. A
+						// missing key makes the indexer return null.
 						ps.ProcessingMode = (FolderProcessingMode)Enum.Parse(typeof(FolderProcessingMode),
 						                                                  AppOptions.Instance.AppSettings[pat + "-scan"].Value);
 						ps.LimitDataRate = bool.Parse(AppOptions.Instance.AppSettings[pat + "-limit"].Value);
-						ps.DataRateLimit = uint.Parse(AppOptions.Instance.AppSettings[pat + "-datarate"].Value);
+						string dataRate = AppOptions.Instance.AppSettings[pat + "-datarate"].Value;
+						ps.DataRateLimit = dataRate.Length == 0 ? (uint?)null : uint.Parse(dataRate);
 
 						// A missing or unparsable -priority value is ignored, and Priority is left
 						// unset.

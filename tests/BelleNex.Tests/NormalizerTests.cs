@@ -10,22 +10,25 @@ namespace BelleNex.Tests
     {
         /// <summary>
         /// The level of a sine of the given samples: its peak, its RMS, or its loudness, which for
-        /// a 997 Hz sine on one channel is 3.01 dB below its peak (ITU-R BS.1770).
+        /// a 997 Hz sine on each channel is 3.01 dB below its peak, plus the sum of the channel
+        /// weights in dB (ITU-R BS.1770; 5.1: 1 for L, R, C, 0 for LFE, 1.41 for the surrounds).
         /// </summary>
-        private static double Level(SoundNormalizationMode mode, short[] samples)
+        private static double Level(SoundNormalizationMode mode, short[] samples, int channels)
         {
             double peak = 20 * Math.Log10(samples.Max(s => Math.Abs((double)s)) / 32768);
             double rms = 10 * Math.Log10(samples.Average(s => (double)s * s) / (32768.0 * 32768));
-            return mode == SoundNormalizationMode.RmsMode ? rms : mode == SoundNormalizationMode.PeakMode ? peak : peak - 3.01;
+            double loudness = peak - 3.01 + 10 * Math.Log10(channels == 6 ? 3 + 2 * 1.41 : channels);
+            return mode == SoundNormalizationMode.RmsMode ? rms : mode == SoundNormalizationMode.PeakMode ? peak : loudness;
         }
 
         [Theory]
         [InlineData(SoundNormalizationMode.PeakMode, -3)]
         [InlineData(SoundNormalizationMode.RmsMode, -20)]
         [InlineData(SoundNormalizationMode.BS1770_3, -23)]
-        public void WatchedFileComesOutAtTheFolderLevel(SoundNormalizationMode mode, double level)
+        [InlineData(SoundNormalizationMode.BS1770_3, -23, 0xFFFE, 6)]
+        public void WatchedFileComesOutAtTheFolderLevel(SoundNormalizationMode mode, double level, int formatTag = 1, int channels = 1)
         {
-            string wav = WriteWav(Path.Combine(Dir("in"), "sine.wav"), 0.5, 3);
+            string wav = WriteWav(Path.Combine(Dir("in"), "sine.wav"), 0.5, 3, channels: channels, formatTag: formatTag);
             FolderSettings settings = new FolderSettings { FolderPath = Path.GetDirectoryName(wav), SoundNormalizationMode = mode };
             if (mode == SoundNormalizationMode.BS1770_3)
                 settings.SoundLevelBS1770 = level;
@@ -36,7 +39,7 @@ namespace BelleNex.Tests
             WaitFor(() => Log.FileEntries(wav).Count == 1);
 
             Assert.Equal(1, folder.ProcessedFileCount);
-            Assert.InRange(Level(mode, ReadSamples(wav)), level - 0.1, level + 0.1);
+            Assert.InRange(Level(mode, ReadSamples(wav), channels), level - 0.1, level + 0.1);
             Assert.Contains("Target=" + level.ToString("0.00"), File.ReadAllText(Path.ChangeExtension(wav, ".SLIni")));
         }
     

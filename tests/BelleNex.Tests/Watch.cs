@@ -104,7 +104,8 @@ namespace BelleNex.Tests
 
         /// <summary>
         /// A sine of the given peak amplitude (0 gives silence) as a WAV file; the header may name
-        /// another format tag or sample size, the samples are always 16-bit.
+        /// another format tag or sample size, the samples are always 16-bit. A tag of 0xFFFE
+        /// writes the extensible fmt chunk with PCM as its sub-format.
         /// </summary>
         public static string WriteWav(string path, double amplitude = 0.5, double seconds = 1,
             int sampleRate = 48000, int channels = 1, int formatTag = 1, int bits = 16)
@@ -113,15 +114,23 @@ namespace BelleNex.Tests
             using (BinaryWriter w = new BinaryWriter(File.Create(path)))
             {
                 w.Write("RIFF".ToCharArray());
-                w.Write(36 + frames * channels * 2);
+                int fmtSize = formatTag == 0xFFFE ? 40 : 16;
+                w.Write(20 + fmtSize + frames * channels * 2);
                 w.Write("WAVEfmt ".ToCharArray());
-                w.Write(16);
+                w.Write(fmtSize);
                 w.Write((short)formatTag);
                 w.Write((short)channels);
                 w.Write(sampleRate);
                 w.Write(sampleRate * channels * bits / 8);
                 w.Write((short)(channels * bits / 8));
                 w.Write((short)bits);
+                if (fmtSize == 40)
+                {
+                    w.Write((short)22);
+                    w.Write((short)bits);
+                    w.Write(0);
+                    w.Write(Guid.Parse("00000001-0000-0010-8000-00aa00389b71").ToByteArray());
+                }
                 w.Write("data".ToCharArray());
                 w.Write(frames * channels * 2);
                 for (int i = 0; i < frames; i++)
@@ -134,8 +143,9 @@ namespace BelleNex.Tests
         public static short[] ReadSamples(string path)
         {
             byte[] bytes = File.ReadAllBytes(path);
-            short[] samples = new short[(bytes.Length - 44) / 2];
-            Buffer.BlockCopy(bytes, 44, samples, 0, samples.Length * 2);
+            int start = 28 + bytes[16];
+            short[] samples = new short[(bytes.Length - start) / 2];
+            Buffer.BlockCopy(bytes, start, samples, 0, samples.Length * 2);
             return samples;
         }
     }

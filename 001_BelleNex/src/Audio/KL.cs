@@ -373,6 +373,13 @@ namespace BelleNex.Audio
                             AvgBytesPerSec = reader.ReadUInt32();
                             reader.ReadUInt16();
                             bits = reader.ReadUInt16();
+                            if (formatTag == 0xFFFE && size >= 40)
+                            {
+                                // WAVE_FORMAT_EXTENSIBLE: after cbSize, valid bits and channel
+                                // mask, the sub-format GUID begins with the format code.
+                                reader.ReadBytes(8);
+                                formatTag = reader.ReadUInt16();
+                            }
                         }
                         else if (id == "data")
                         {
