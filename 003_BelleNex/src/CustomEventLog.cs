@@ -70,23 +70,22 @@ namespace BelleNex
         /// </summary>
         public IEventLogSettings GetSettings()
         {
-            LogSettings settings = AppOptions.Instance.LogSettings;
-            return new LogSettings
-            {
-                FilePath = settings.FilePath,
-                Limit = settings.Limit,
-                ExtendedErrors = settings.ExtendedErrors
-            };
+            return copy(AppOptions.Instance.LogSettings, new LogSettings());
         }
 
         public void ApplySettings(IEventLogSettings source)
         {
-            LogSettings settings = AppOptions.Instance.LogSettings;
-            settings.FilePath = source.FilePath;
-            settings.Limit = source.Limit;
-            settings.ExtendedErrors = source.ExtendedErrors;
+            copy(source, AppOptions.Instance.LogSettings);
             trim();
             AppOptions.Save();
+        }
+
+        private static IEventLogSettings copy(IEventLogSettings source, IEventLogSettings target)
+        {
+            target.FilePath = source.FilePath;
+            target.Limit = source.Limit;
+            target.ExtendedErrors = source.ExtendedErrors;
+            return target;
         }
     }
 }

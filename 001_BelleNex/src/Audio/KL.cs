@@ -362,7 +362,7 @@ namespace BelleNex.Audio
                     int formatTag = -1, bits = 0;
                     while (stream.Length - stream.Position >= 8)
                     {
-                        string id = tag(reader);
+                        string id = Encoding.ASCII.GetString(reader.ReadBytes(4));
                         long size = reader.ReadUInt32();
                         long next = stream.Position + size + (size & 1);
                         if (id == "fmt " && size >= 16)
@@ -403,11 +403,6 @@ namespace BelleNex.Audio
                     }
                     DataLength -= DataLength % (2 * Channels);
                 }
-            }
-
-            private static string tag(BinaryReader reader)
-            {
-                return Encoding.ASCII.GetString(reader.ReadBytes(4));
             }
 
             /// <summary>
