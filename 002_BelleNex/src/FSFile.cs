@@ -23,9 +23,10 @@ namespace BelleNex
         {
             _owner = owner;
             _fileInfo = fileInfo;
-            // The owner's full name must be a prefix of the file's full name. For owner C:\in and
-            // file C:\in\a\b.txt this gives ".\a\b.txt". A null owner throws here.
-            _relativePath = "." + _fileInfo.FullName.Substring(_owner.FullName.Length);
+            // The owner's full name must be a prefix of the file's full name. For owner C:\in or
+            // C:\in\ and file C:\in\a\b.txt this gives ".\a\b.txt". A null owner throws here.
+            _relativePath = "." + System.IO.Path.DirectorySeparatorChar + _fileInfo.FullName.Substring(_owner.FullName.Length)
+                .TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
         }
         internal FSFile(ProcessingFolder owner, string fullPathName)
             : this(owner, new FileInfo(fullPathName))
@@ -76,7 +77,8 @@ namespace BelleNex
         {
             // This is computed from the current owner, so it needs a live entry. After
             // markAsDeleted the owner is null.
-            get { return "." + _fileInfo.FullName.Substring(_owner.FullName.Length); }
+            get { return "." + System.IO.Path.DirectorySeparatorChar + _fileInfo.FullName.Substring(_owner.FullName.Length)
+                .TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar); }
         }
     }
 }

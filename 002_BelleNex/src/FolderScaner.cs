@@ -479,6 +479,9 @@ namespace BelleNex
 
                 while (true)
                 {
+                    // The event is reset before the queues are read, so a Set made after they were
+                    // found empty still wakes the wait below early.
+                    _continueEvent.Reset();
                     FSTask task;
                     ProcessingFolder folder; 
                     if (dequeueScanTask(out task))
@@ -544,9 +547,6 @@ namespace BelleNex
                         }
                         continue;
                     }
-                    // The event is reset before waiting, so only a Set made after this point wakes
-                    // the wait early.
-                    _continueEvent.Reset();
                     // "..." is shown as the current file while the worker is idle.
                     CurrentFileName = "...";
 

@@ -336,7 +336,9 @@ namespace BelleNex {
 						if(0 != (task.mode & FSTaskMode.Deep)) {
 							Boolean newEntry;
 							FSFolder subfolder = appendSubfolder(fsInfo.FullName, true, out newEntry);
-							_scanQueue.Enqueue(new FSTask(subfolder, task.mode));
+							lock(synchronizationLock) {
+								_scanQueue.Enqueue(new FSTask(subfolder, task.mode));
+							}
 						}
 					} else if(_fileContentProcessor.IsFileSuitable(logWriter, fsInfo.FullName, fsInfo.Extension, logger)) {
 						// The force flag short-circuits, so CheckFileForProcessing is skipped. A

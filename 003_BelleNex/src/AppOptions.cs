@@ -552,9 +552,9 @@ namespace BelleNex
 						ps.SoundNormalizationMode = (SoundNormalizationMode)Enum.Parse(typeof(SoundNormalizationMode),
 						                                                             AppOptions.Instance.AppSettings[pat + "-sound-mode"].
 						                                                             	Value);
-						// Parsed with the current culture, the same one used when
-						// SaveConfigurationWithFolderList writes it.
-						ps.SoundLevel = double.Parse( AppOptions.Instance.AppSettings[pat + "-sound-level"].Value );
+						// Parsed with the invariant culture, the one SaveConfigurationWithFolderList
+						// writes it with, whatever the interface language.
+						ps.SoundLevel = double.Parse( AppOptions.Instance.AppSettings[pat + "-sound-level"].Value, System.Globalization.CultureInfo.InvariantCulture );
 
 						// When the -sound-levelBS1770 key is absent, DefaultSoundLevelBS1770 is
 						// kept.
@@ -562,7 +562,7 @@ namespace BelleNex
 						var soundLevelBS1770S = AppOptions.Instance.AppSettings[pat + "-sound-levelBS1770"];
 						if (soundLevelBS1770S != null) 
 						{
-							double.TryParse( soundLevelBS1770S.Value, out returned );
+							double.TryParse( soundLevelBS1770S.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out returned );
 						}
 						ps.SoundLevelBS1770 = returned;
 						FolderScaner.Instance.AddNewFolder( ps );
@@ -609,10 +609,10 @@ namespace BelleNex
 				AppOptions.Instance.AppSettings.Add(id + "-priority", settings.Priority.ToString());
 
 				AppOptions.Instance.AppSettings.Add(id + "-sound-mode", settings.SoundNormalizationMode.ToString());
-				// Written with the current culture. OnStartup reads it back with double.Parse
-				// under the culture set in the static constructor.
-				AppOptions.Instance.AppSettings.Add(id + "-sound-level", settings.SoundLevel.ToString());
-				AppOptions.Instance.AppSettings.Add(id + "-sound-levelBS1770", settings.SoundLevelBS1770.ToString());
+				// Written with the invariant culture, which OnStartup reads back, so a change of
+				// language between runs does not change the decimal separator.
+				AppOptions.Instance.AppSettings.Add(id + "-sound-level", settings.SoundLevel.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				AppOptions.Instance.AppSettings.Add(id + "-sound-levelBS1770", settings.SoundLevelBS1770.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			}
 
 			AppOptions.Save();
@@ -732,7 +732,7 @@ namespace BelleNex
                 }
             }
 
-            return -1;
+            return -1.0;
         }
 
         public object ConvertBack(object                 value,

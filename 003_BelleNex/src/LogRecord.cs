@@ -98,7 +98,7 @@ namespace BelleNex
             writer.WriteLine(this.EventTypeString);
 
             writer.Write("## ");
-            writer.WriteLine(_created.ToString("yyyy-MM-dd hh:mm:ss.ffff"));
+            writer.WriteLine(_created.ToString("yyyy-MM-dd HH:mm:ss.ffff"));
 
             writer.WriteLine(_message);
 
