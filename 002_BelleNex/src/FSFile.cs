@@ -25,8 +25,7 @@ namespace BelleNex
             _fileInfo = fileInfo;
             // The owner's full name must be a prefix of the file's full name. For owner C:\in or
             // C:\in\ and file C:\in\a\b.txt this gives ".\a\b.txt". A null owner throws here.
-            _relativePath = "." + System.IO.Path.DirectorySeparatorChar + _fileInfo.FullName.Substring(_owner.FullName.Length)
-                .TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+            _relativePath = RelativePath;
         }
         internal FSFile(ProcessingFolder owner, string fullPathName)
             : this(owner, new FileInfo(fullPathName))
