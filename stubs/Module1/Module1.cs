@@ -1,5 +1,6 @@
-// Stand-in for Module1, the native engine module that Helper.cs and KL.cs call and that is not in
-// these sources. It keeps whether the engine exists, nothing more; there is no native about dialog.
+// Stand-in for Module1, the native engine module that Helper.cs and SoundLevelNormalizer.cs call and
+// that is not in these sources. It keeps whether the engine exists, nothing more; there is no native
+// about dialog.
 
 /// <summary>
 /// The native engine module, under the names its callers use.
