@@ -168,8 +168,8 @@ namespace BelleNex {
 				throw new ArgumentException("Path can not be empty.", "path2");
 			}
 			int maxLength = -1;
-			int maxCommonLentgh = Math.Min(path1._value.Length, path2._value.Length);
-			for(int i = 0; i < maxCommonLentgh; i++) {
+			int maxCommonLength = Math.Min(path1._value.Length, path2._value.Length);
+			for(int i = 0; i < maxCommonLength; i++) {
 				if(0 != String.Compare(path1._value, i, path2._value, i, 1, true)) {
 					break;
 				}
@@ -181,9 +181,7 @@ namespace BelleNex {
 			if(maxLength < 0) {
 				return FSPath.Empty;
 			}
-			FSPath fSPath = new FSPath();
-			fSPath._value = path1._value.Substring(0, maxLength + 1).ToLowerInvariant();
-			return fSPath;
+			return new FSPath(path1._value.Substring(0, maxLength + 1).ToLowerInvariant());
 		}
 
 	} // struct FSPath

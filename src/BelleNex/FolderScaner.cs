@@ -87,7 +87,7 @@ namespace BelleNex
         private string _currentFileName;
 
         private readonly ObservableCollection<ProcessingFolder> _foldersList;
-        private readonly ReadOnlyObservableCollection<ProcessingFolder> _all;
+        private readonly ReadOnlyObservableCollection<ProcessingFolder> _readOnlyFoldersList;
 
         private Thread _processingThread;
 
@@ -105,7 +105,7 @@ namespace BelleNex
             _synchronizationLock = new object();
             _processingLock = new object();
             _foldersList = new ObservableCollection<ProcessingFolder>();
-            _all = new ReadOnlyObservableCollection<ProcessingFolder>(_foldersList);
+            _readOnlyFoldersList = new ReadOnlyObservableCollection<ProcessingFolder>(_foldersList);
             // The stop event starts signalled, which means stopped, and StartProcessing resets it.
             // The continue event is set by add, remove and restart to wake an idle worker.
             _stopEvent = new ManualResetEvent(true);
@@ -259,7 +259,7 @@ namespace BelleNex
 
         public ReadOnlyObservableCollection<ProcessingFolder> FoldersList
         {
-            get { return _all; }
+            get { return _readOnlyFoldersList; }
         }
 
         /// <summary>

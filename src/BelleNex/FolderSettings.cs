@@ -20,7 +20,7 @@ namespace BelleNex
 
         private string _dataRateLimitString;
         private string _dataRateLimitError;
-        private uint? _dateRateLimit;
+        private uint? _dataRateLimit;
 
         private SoundNormalizationMode _soundNormalizationMode;
 
@@ -55,16 +55,16 @@ namespace BelleNex
         /// copy constructor copies it.
         /// </summary>
         private FolderSettings(ProcessingFolder owner, string folderPath, bool scanDeep, 
-                        bool limitDataRate, uint? dateRateLimit, double soundLevel)
+                        bool limitDataRate, uint? dataRateLimit, double soundLevel)
         {
             _owner = owner;
             _folderPath = folderPath;
             _scanDeep = scanDeep;
             _limitDataRate = limitDataRate;
-            _dateRateLimit = dateRateLimit;
+            _dataRateLimit = dataRateLimit;
             // The text fields start as the formatted typed values. A null limit formats as an
             // empty string.
-            _dataRateLimitString = _dateRateLimit.ToString();
+            _dataRateLimitString = _dataRateLimit.ToString();
             _soundLevel = soundLevel;
             _soundLevelString = _soundLevel.ToString();
             // IsValid starts false; this sets its first value before anyone can subscribe.
@@ -73,7 +73,7 @@ namespace BelleNex
 
         public FolderSettings(FolderSettings source)
             : this(source._owner, source._folderPath, source._scanDeep, 
-            source._limitDataRate, source._dateRateLimit, source._soundLevel)
+            source._limitDataRate, source._dataRateLimit, source._soundLevel)
         {
             _soundNormalizationMode = source._soundNormalizationMode;
             _soundLevelBS1770 = source._soundLevelBS1770;
@@ -203,13 +203,13 @@ namespace BelleNex
                     {
                         throw new ArgumentOutOfRangeException();
                     }
-                    _dateRateLimit = x;
+                    _dataRateLimit = x;
                     _dataRateLimitError = null;
                 }
                 catch (Exception ex)
                 {
                     _dataRateLimitError = ex.Message;
-                    _dateRateLimit = null;
+                    _dataRateLimit = null;
                 }
                 // Raised even when the parsed value is unchanged, since the error may have
                 // changed.
@@ -220,7 +220,7 @@ namespace BelleNex
 
         public uint? DataRateLimit
         {
-            get { return _dateRateLimit; }
+            get { return _dataRateLimit; }
             set
             {
                 // A null value passes this check because lifted comparisons with null are false.
@@ -230,12 +230,12 @@ namespace BelleNex
                     throw new ArgumentOutOfRangeException();
                 }
 
-                if (_dateRateLimit == value) return;
-                _dateRateLimit = value;
+                if (_dataRateLimit == value) return;
+                _dataRateLimit = value;
                 // The old text is kept so the text notice is raised only when formatting changes
                 // it.
                 var stringChanged = _dataRateLimitString;
-                _dataRateLimitString = _dateRateLimit.ToString();
+                _dataRateLimitString = _dataRateLimit.ToString();
                 // A typed value replaces any bad text, so the text error no longer applies.
                 _dataRateLimitError = null;
                 OnPropertyChanged(_pcea_DataRateLimit);

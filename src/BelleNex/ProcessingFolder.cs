@@ -281,25 +281,25 @@ namespace BelleNex {
 		static readonly PropertyChangedEventArgs _pcea_FileQueueSize           = new PropertyChangedEventArgs("FileQueueSize");
 		static readonly PropertyChangedEventArgs _pcea_CurrentStatus           = new PropertyChangedEventArgs("CurrentStatus");
 
-		private PropertyChangedEventHandler b;
+		private PropertyChangedEventHandler _propertyChanged;
 
 		public event PropertyChangedEventHandler PropertyChanged {
 			// Synchronized locks on this instance, so concurrent add and remove calls cannot lose
 			// a handler.
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add {
-				b += value;
+				_propertyChanged += value;
 			}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove {
-				b -= value;
+				_propertyChanged -= value;
 			}
 		}
 
 		private void OnPropertyChanged(PropertyChangedEventArgs args) {
 			// Taking a local copy means a handler removed between the check and the call cannot
 			// cause a null call.
-			PropertyChangedEventHandler handler = this.b;
+			PropertyChangedEventHandler handler = this._propertyChanged;
 			if(handler != null) {
 				handler(this, args);
 			}
@@ -323,7 +323,7 @@ namespace BelleNex {
 		/// Subfolders become new scan tasks with the same mode only when the Deep flag is set.
 		/// Any exception ends the scan of this folder and is logged as Information.
 		/// </summary>
-		internal void ExecuteScanTask(FSTask task, EventWaitHandle stopEvent, Int32 milisecondsTimeout) {
+		internal void ExecuteScanTask(FSTask task, EventWaitHandle stopEvent, Int32 millisecondsTimeout) {
 			CurrentStatus = FolderProcessingStatus.Scanning;
 
 			LogWriter logWriter = null;
@@ -421,7 +421,7 @@ namespace BelleNex {
 
 		private static readonly IFileContentProcessor _fileContentProcessor = SoundLevelNormalizer.Instance;
 
-		internal void ProcessFile(FSFile file, FileInfo fileInfo, EventWaitHandle stopEvent, Int32 nextScanStepTimeout) {
+		internal void ProcessFile(FSFile file, FileInfo fileInfo, EventWaitHandle stopEvent, Int32 millisecondsPollingInterval) {
 			LogWriter logWriter = null;
 			Object contentProcessorContext = null;
 			WriteLogMode writeLogMode = 0;
@@ -454,10 +454,10 @@ namespace BelleNex {
 				contentProcessorContext = _fileContentProcessor.Start(logWriter, file.FullName);
 				Byte p;
 				String msg;
-				// Polls every nextScanStepTimeout ms. Setting the stop event stops the processor
-				// and leaves without counting the file.
+				// Polls every millisecondsPollingInterval ms. Setting the stop event stops the
+				// processor and leaves without counting the file.
 				for(; ; ) {
-					if(stopEvent.WaitOne(nextScanStepTimeout)) {
+					if(stopEvent.WaitOne(millisecondsPollingInterval)) {
 						// stop event was set
 						_fileContentProcessor.Stop(logWriter, contentProcessorContext);
 						return;
@@ -491,7 +491,7 @@ namespace BelleNex {
 				// Runs on every exit, including requeue and stop; the context is still null when
 				// Start was never reached.
 				_fileContentProcessor.Close(logWriter, contentProcessorContext, writeLogMode);
-				logWriter.WriteLine("{0}: {1}", FolderScaner.Substitute("ElapsedTime"), DateTime.Now - beginning);
+				logWriter.WriteLine("{0}: {1}", FolderScaner.Substitute(FolderScaner.key_ElapsedTime), DateTime.Now - beginning);
 				FileProcessingProgress = null;
 				if(logWriter != null) {
 					logWriter.Dispose();

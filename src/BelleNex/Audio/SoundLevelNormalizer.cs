@@ -33,7 +33,7 @@ namespace BelleNex.Audio
         private static readonly SoundLevelNormalizer _instance
             = new SoundLevelNormalizer();
 
-        private static readonly object _lock1 = new object(), _lock2 = new object();
+        private static readonly object _engineLock = new object(), _settingsLock = new object();
 
         /// <summary>
         /// Singleton instance.
@@ -52,13 +52,13 @@ namespace BelleNex.Audio
         {
             get
             {
-                lock (_lock2)
+                lock (_settingsLock)
                     return _instance._mode;
             }
 
             set
             {
-                lock (_lock2)
+                lock (_settingsLock)
                     _instance._mode = value;
             }
         }
@@ -70,7 +70,7 @@ namespace BelleNex.Audio
         {
             get
             {
-                lock (_lock2)
+                lock (_settingsLock)
                     return _instance._levelMax;
             }
             set
@@ -78,7 +78,7 @@ namespace BelleNex.Audio
                 // Out-of-range input is clamped rather than rejected, so the stored level is
                 // always within -96..0 dB.
                 value = truncateLevel(value);
-                lock (_lock2)
+                lock (_settingsLock)
                     _instance._levelMax = value;
             }
         }
@@ -90,13 +90,13 @@ namespace BelleNex.Audio
         {
             get
             {
-                lock (_lock2)
-                    return (double)_instance._levelRms;
+                lock (_settingsLock)
+                    return _instance._levelRms;
             }
             set
             {
                 value = truncateLevel(value);
-                lock (_lock2)
+                lock (_settingsLock)
                     _instance._levelRms = value;
             }
         }
@@ -110,21 +110,21 @@ namespace BelleNex.Audio
             // mode with the other mode's level.
             get
             {
-                lock (_lock2)
+                lock (_settingsLock)
                     return _instance._mode == NormalizationMode.MAX ?
-                        (double)_instance._levelMax :  (double)_instance._levelRms;
+                        _instance._levelMax : _instance._levelRms;
             }
             set
             {
                 // The value is clamped before the lock is taken, so the lock covers only the
                 // store, and the target depends on the mode at that moment.
                 value = truncateLevel(value);
-                lock (_lock2)
+                lock (_settingsLock)
                 {
                     if (_instance._mode == NormalizationMode.MAX)
                         _instance._levelMax = value;
                     else
-                        _instance._levelRms = (double)value;
+                        _instance._levelRms = value;
                 }
             }
         }
@@ -140,7 +140,7 @@ namespace BelleNex.Audio
         {
             get
             {
-                lock (_lock2)
+                lock (_settingsLock)
                     return _instance._dataRateLimit;
             }
             set
@@ -160,7 +160,7 @@ namespace BelleNex.Audio
                         value = MaxDataRate;
                     }
                 }
-                lock (_lock2)
+                lock (_settingsLock)
                     _instance._dataRateLimit = value;
             }
         }
@@ -174,10 +174,10 @@ namespace BelleNex.Audio
         /// </summary>
         public static void InitializeProcessor()
         {
-            // _lock1 keeps engine creation and destruction from overlapping. It is separate from
-            // _lock2, so property reads and writes are not blocked while the engine starts or
-            // stops.
-            lock (_lock1)
+            // _engineLock keeps engine creation and destruction from overlapping. It is separate
+            // from _settingsLock, so property reads and writes are not blocked while the engine
+            // starts or stops.
+            lock (_engineLock)
                 global::Module1.kx(global::Module1.lr());
         }
 
@@ -186,7 +186,7 @@ namespace BelleNex.Audio
         /// </summary>
         public static void FinalizeProcessor()
         {
-            lock (_lock1)
+            lock (_engineLock)
                 global::Module1.lq();
         }
         #endregion
@@ -272,7 +272,7 @@ namespace BelleNex.Audio
             {
                 throw new FileProcessingException("NOSOUND");
             }
-            lock (_lock2)
+            lock (_settingsLock)
             {
                 job.Mode = Mode;
                 job.Target = CurrentLevel;
