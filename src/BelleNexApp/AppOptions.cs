@@ -524,48 +524,48 @@ namespace BelleNex
 				{
 					// Strips the five characters of "-path", so "3-path" gives "3". A non-numeric
 					// prefix skips the entry.
-					string pat = key.Substring(0, key.Length-5);
+					string id = key.Substring(0, key.Length-5);
 					int idx;
-					if (int.TryParse( pat, out idx))
+					if (int.TryParse( id, out idx))
 					{
-						FolderSettings ps = new FolderSettings();
-						ps.FolderPath = appSetting.Value;
+						FolderSettings settings = new FolderSettings();
+						settings.FolderPath = appSetting.Value;
 						// The -scan, -limit, -datarate, -sound-mode and -sound-level keys must
 						// exist and parse, or startup throws; an empty -datarate is no limit. A
 						// missing key makes the indexer return null.
-						ps.ProcessingMode = (FolderProcessingMode)Enum.Parse(typeof(FolderProcessingMode),
-						                                                  AppOptions.Instance.AppSettings[pat + "-scan"].Value);
-						ps.LimitDataRate = bool.Parse(AppOptions.Instance.AppSettings[pat + "-limit"].Value);
-						string dataRate = AppOptions.Instance.AppSettings[pat + "-datarate"].Value;
-						ps.DataRateLimit = dataRate.Length == 0 ? (uint?)null : uint.Parse(dataRate);
+						settings.ProcessingMode = (FolderProcessingMode)Enum.Parse(typeof(FolderProcessingMode),
+						                                                  AppOptions.Instance.AppSettings[id + "-scan"].Value);
+						settings.LimitDataRate = bool.Parse(AppOptions.Instance.AppSettings[id + "-limit"].Value);
+						string dataRate = AppOptions.Instance.AppSettings[id + "-datarate"].Value;
+						settings.DataRateLimit = dataRate.Length == 0 ? (uint?)null : uint.Parse(dataRate);
 
 						// A missing or unparsable -priority value is ignored, and Priority is left
 						// unset.
 						try
 						{
-							ps.Priority = uint.Parse(AppOptions.Instance.AppSettings[pat + "-priority"].Value);
+							settings.Priority = uint.Parse(AppOptions.Instance.AppSettings[id + "-priority"].Value);
 						}
 						catch
 						{
 						}
 
-						ps.SoundNormalizationMode = (SoundNormalizationMode)Enum.Parse(typeof(SoundNormalizationMode),
-						                                                             AppOptions.Instance.AppSettings[pat + "-sound-mode"].
+						settings.SoundNormalizationMode = (SoundNormalizationMode)Enum.Parse(typeof(SoundNormalizationMode),
+						                                                             AppOptions.Instance.AppSettings[id + "-sound-mode"].
 						                                                             	Value);
 						// Parsed with the invariant culture, the one SaveConfigurationWithFolderList
 						// writes it with, whatever the interface language.
-						ps.SoundLevel = double.Parse( AppOptions.Instance.AppSettings[pat + "-sound-level"].Value, System.Globalization.CultureInfo.InvariantCulture );
+						settings.SoundLevel = double.Parse( AppOptions.Instance.AppSettings[id + "-sound-level"].Value, System.Globalization.CultureInfo.InvariantCulture );
 
 						// When the -sound-levelBS1770 key is absent, DefaultSoundLevelBS1770 is
 						// kept.
-						double returned = ps.SoundLevelBS1770 = FolderSettings.DefaultSoundLevelBS1770;
-						var soundLevelBS1770S = AppOptions.Instance.AppSettings[pat + "-sound-levelBS1770"];
-						if (soundLevelBS1770S != null) 
+						double soundLevelBS1770 = settings.SoundLevelBS1770 = FolderSettings.DefaultSoundLevelBS1770;
+						var soundLevelBS1770Setting = AppOptions.Instance.AppSettings[id + "-sound-levelBS1770"];
+						if (soundLevelBS1770Setting != null) 
 						{
-							double.TryParse( soundLevelBS1770S.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out returned );
+							double.TryParse( soundLevelBS1770Setting.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out soundLevelBS1770 );
 						}
-						ps.SoundLevelBS1770 = returned;
-						FolderScaner.Instance.AddNewFolder( ps );
+						settings.SoundLevelBS1770 = soundLevelBS1770;
+						FolderScaner.Instance.AddNewFolder( settings );
 					}
 				}
 			}

@@ -140,8 +140,7 @@ namespace BelleNex
 
         private void CommandBinding_CanExecute_NormalizationMode(object sender, CanExecuteRoutedEventArgs e)
         {
-			bool canExecute = true;
-            e.CanExecute = canExecute;
+            e.CanExecute = true;
         }
 
         /// <summary>
@@ -179,7 +178,7 @@ namespace BelleNex
 		/// <summary>
 		/// Same filter for digits only, with no sign or decimal point.
 		/// </summary>
-		private void TextBox_KeyDown_1( object sender, System.Windows.Input.KeyEventArgs e )
+		private void TextBox_KeyDown_DigitsOnly( object sender, System.Windows.Input.KeyEventArgs e )
 		{
 			if ( (Key.D0 <= e.Key && e.Key <= Key.D9) ||
 				 (Key.NumPad0 <= e.Key && e.Key <= Key.NumPad9) )

@@ -158,25 +158,25 @@ namespace BelleNex
         /// rest of the process, so later resource changes don't affect them. App.Current must exist
         /// on first use.
         /// </summary>
-        private static string dnInformation;
+        private static string displayNameInformation;
         internal static string Information
         {
-            get { return dnInformation ?? (dnInformation = LogRecord.toString(LogEventType.Information)); }
+            get { return displayNameInformation ?? (displayNameInformation = LogRecord.displayName(LogEventType.Information)); }
         }
 
-        private static string dnWarning;
+        private static string displayNameWarning;
         internal static string Warning
         {
-            get { return dnWarning ?? (dnWarning = LogRecord.toString(LogEventType.Warning)); }
+            get { return displayNameWarning ?? (displayNameWarning = LogRecord.displayName(LogEventType.Warning)); }
         }
 
-        private static string dnError;
+        private static string displayNameError;
         internal static string Error
         {
-            get { return dnError ?? (dnError = LogRecord.toString(LogEventType.Error)); }
+            get { return displayNameError ?? (displayNameError = LogRecord.displayName(LogEventType.Error)); }
         }
 
-        private static string toString(LogEventType evt)
+        private static string displayName(LogEventType evt)
         {
             string name = evt.ToString();
             string key = "displayName_EventLogEntry_" + name;

@@ -43,10 +43,10 @@ namespace BelleNex
             {
                 FolderSettings folderSettings = new FolderSettings();
 
-                bool? dialogDesult = new FolderSelectDialog(folderSettings) { Owner = this }.ShowDialog();
+                bool? dialogResult = new FolderSelectDialog(folderSettings) { Owner = this }.ShowDialog();
 
                 // A null result, as when the dialog is closed, is treated like Cancel.
-                if (!dialogDesult.HasValue || !dialogDesult.Value)
+                if (!dialogResult.HasValue || !dialogResult.Value)
                     return;
 
                 FolderScaner.Instance.AddNewFolder  (folderSettings);
@@ -56,11 +56,7 @@ namespace BelleNex
             }
             catch (Exception error)
             {
-                string text = error.Message;
-                MessageBoxButton button = MessageBoxButton.OK;
-                MessageBoxImage image = MessageBoxImage.Error;
-
-                App.ShowMessageBox(text, button, image);
+                App.ShowMessageBox(error.Message, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -86,9 +82,9 @@ namespace BelleNex
                 // changes are applied only on OK.
                 FolderSettings folderSettings = new FolderSettings(directory.Settings);
 
-                bool? dialogDesult = new FolderSelectDialog(folderSettings) { Owner = this }.ShowDialog();
+                bool? dialogResult = new FolderSelectDialog(folderSettings) { Owner = this }.ShowDialog();
 
-                if (!dialogDesult.HasValue || !dialogDesult.Value)
+                if (!dialogResult.HasValue || !dialogResult.Value)
                     return;
 
                 directory.ApplySettings(folderSettings);
@@ -96,11 +92,7 @@ namespace BelleNex
             }
             catch (Exception error)
             {
-                string text = error.Message;
-                MessageBoxButton button = MessageBoxButton.OK;
-                MessageBoxImage image = MessageBoxImage.Error;
-
-                App.ShowMessageBox(text, button, image);
+                App.ShowMessageBox(error.Message, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -131,10 +123,7 @@ namespace BelleNex
                 // The resource string must contain a {0} placeholder for the folder path.
                 string text = String.Format(question_ForRemoveForlder, selectedFolder.Path.Value);
 
-                MessageBoxButton button = MessageBoxButton.YesNo;
-                MessageBoxImage image = MessageBoxImage.Question;
-
-                MessageBoxResult result = App.ShowMessageBox(text, button, image);
+                MessageBoxResult result = App.ShowMessageBox(text, MessageBoxButton.YesNo, MessageBoxImage.Question);
                 // Anything other than Yes, including closing the box, keeps the folder.
                 if (result != MessageBoxResult.Yes)
                     return;
@@ -145,11 +134,7 @@ namespace BelleNex
             }
             catch (Exception error)
             {
-                string text = error.Message;
-                MessageBoxButton button = MessageBoxButton.OK;
-                MessageBoxImage image = MessageBoxImage.Error;
-
-                App.ShowMessageBox(text, button, image);
+                App.ShowMessageBox(error.Message, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -261,10 +246,10 @@ namespace BelleNex
                 FolderScaner.Instance.StopProcessing();
 
                 // The flag lets startup code tell a localization restart apart from a normal exit;
-                // the non-zero exit code 1000 marks the same case.
+                // the exit code Program.ChangeLanguage marks the same case.
                 AppDomain.CurrentDomain.SetData("restart-for-change-localization", true);
 
-                Application.Current.Shutdown(1000);
+                Application.Current.Shutdown(Program.ChangeLanguage);
             }
             finally
             {
@@ -323,8 +308,7 @@ namespace BelleNex
 
         private void CommandBinding_CanExecute_FileSelectionMode(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e)
         {
-            bool canExecute = true;
-            e.CanExecute = canExecute;
+            e.CanExecute = true;
         }
 
 
@@ -352,20 +336,16 @@ namespace BelleNex
 
                 // The dialog works on the settings object obtained above, and they are applied to
                 // the log only on OK.
-                bool? dialogDesult = new LogSettingsDialog(eventLogSettings) { Owner = this }.ShowDialog();
+                bool? dialogResult = new LogSettingsDialog(eventLogSettings) { Owner = this }.ShowDialog();
 
-                if (!dialogDesult.HasValue || !dialogDesult.Value)
+                if (!dialogResult.HasValue || !dialogResult.Value)
                     return;
 
                 CustomEventLog.Instance.ApplySettings(eventLogSettings);
             }
             catch (Exception error)
             {
-                string text = error.Message;
-                MessageBoxButton button = MessageBoxButton.OK;
-                MessageBoxImage image = MessageBoxImage.Error;
-
-                App.ShowMessageBox(text, button, image);
+                App.ShowMessageBox(error.Message, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -403,11 +383,7 @@ namespace BelleNex
             }
             catch (Exception error)
             {
-                string text = error.Message;
-                MessageBoxButton button = MessageBoxButton.OK;
-                MessageBoxImage image = MessageBoxImage.Error;
-
-                App.ShowMessageBox(text, button, image);
+                App.ShowMessageBox(error.Message, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -765,7 +741,7 @@ namespace BelleNex
             var nullable = value as Nullable<int>;
 
             if (nullable != null)
-                return ((Nullable<int>)value).HasValue ? _opacity1 : _opacity0;
+                return nullable.HasValue ? _opacity1 : _opacity0;
 
             // Non-bool values and false both map to Opacity0; only true yields Opacity1.
             if (!(value is bool))
@@ -798,9 +774,7 @@ namespace BelleNex
 
             // The parameter must be the LCID as a string, for example "1033"; a numeric parameter
             // never compares equal.
-            bool current = currentCulture.LCID.ToString().Equals(parameter);
-
-            return current;
+            return currentCulture.LCID.ToString().Equals(parameter);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter,

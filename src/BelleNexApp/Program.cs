@@ -15,7 +15,7 @@ namespace BelleNex
         /// <summary>
         /// Exit code of a shutdown for a change of language (MainWindow's ChangeLanguage).
         /// </summary>
-        private const int ChangeLanguage = 1000;
+        internal const int ChangeLanguage = 1000;
 
         [STAThread]
         public static int Main()
